@@ -76,6 +76,8 @@ namespace Emulator.Logic
                 BaselineSleepStateTime = sleep
             };
             commands = new Utils.Commands(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "/cmds.csv");
+            info = new liblsl.StreamInfo("NeuroServerEmulator", "EEG", 8);
+            outlet = new liblsl.StreamOutlet(info);
 
             try
             {
@@ -688,8 +690,7 @@ namespace Emulator.Logic
                     for (int i = 0; i < pushArray.Length; i++)
                         pushArray[i] = lslCounter;
 
-                    // outlet is never assigned in this class, so this call needs a stream outlet
-                    // to have been created first.
+                    // The outlet is created in the constructor as an 8-channel EEG stream.
                     outlet.push_sample(pushArray);
                 }
                 else if (code == 6)
