@@ -447,8 +447,8 @@ namespace Emulator.Logic
 
                     NeuroServer.Model.RawData rawData = new NeuroServer.Model.RawData();
                     rawData.Cols = 5;
-                    // Rows is set to the number of channels, which is 5, not to the sample count.
-                    rawData.Rows = data.Count;
+                    // Rows is the number of samples sent: the 17000 + 13514 rows assembled below.
+                    rawData.Rows = 17000 + 13514;
                     // This pre-sized array is replaced further down by the assembled list.
                     rawData.Data = new float[data["Pz"].Count * 5];
 
