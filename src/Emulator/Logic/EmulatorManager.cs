@@ -892,12 +892,6 @@ namespace Emulator.Logic
                         switch (cutLine)
                         {
                             case "kick":
-                                // Remembers the line just read (counter minus one) as the return
-                                // point, but only when not recovering from an error, so the return
-                                // point stays at the last line that succeeded.
-                                if (!wasError)
-                                    lineForGoBack = commands.GetCounter() - 1;
-                                wasError = false;
                                 Thread.Sleep(settings.TimeBetweenShots);
 
                                 // Expects "kick:" followed by six comma values: accuracy, power
@@ -912,8 +906,15 @@ namespace Emulator.Logic
                                 double currAccuracy = Double.Parse(kickSplit[3], CultureInfo.InvariantCulture);
                                 double currMuc3 = Double.Parse(kickSplit[4], CultureInfo.InvariantCulture);
                                 double currMuc4 = Double.Parse(kickSplit[5], CultureInfo.InvariantCulture);
+                                // Once its values parsed, remembers the line just read (counter
+                                // minus one) as the return point, but only when not recovering
+                                // from an error, so the return point stays at the last line that
+                                // succeeded.
+                                if (!wasError)
+                                    lineForGoBack = commands.GetCounter() - 1;
+                                wasError = false;
                                 counter++;
-                                Utils.Log.WriteLine($"Send window [{counter}]: acc={accuracy}, pwr={power}, alpha={alpha}, curr_acc={currAccuracy}, curr_MuC3={currMuc3}, curr_MuC3={currMuc4}", Model.Status.Neitral, MessageType.Info);
+                                Utils.Log.WriteLine($"Send window [{counter}]: acc={accuracy}, pwr={power}, alpha={alpha}, curr_acc={currAccuracy}, curr_MuC3={currMuc3}, curr_MuC4={currMuc4}", Model.Status.Neitral, MessageType.Info);
 
                                 DataPacket<WindowPacket> mess = new DataPacket<WindowPacket>
                                 {
@@ -933,13 +934,13 @@ namespace Emulator.Logic
                                 SendNew(mess);
                                 break;
                             case "problems":
-                                if (!wasError)
-                                    lineForGoBack = commands.GetCounter() - 1;
-                                wasError = false;
                                 Thread.Sleep(settings.TimeBetweenShots);
 
                                 // "problems:N" sends fault code N the same way SendProblem does.
                                 int probl = Int32.Parse(line.Substring(line.IndexOf(":") + 1));
+                                if (!wasError)
+                                    lineForGoBack = commands.GetCounter() - 1;
+                                wasError = false;
 
                                 Utils.Log.WriteLine($"Send connection problem with code [{probl}]", Model.Status.Neitral, MessageType.Info);
                                 DataPacket<int> err = new DataPacket<int>
@@ -951,12 +952,12 @@ namespace Emulator.Logic
                                 SendNew(err);
                                 break;
                             case "wait":
-                                if (!wasError)
-                                    lineForGoBack = commands.GetCounter() - 1;
-                                wasError = false;
                                 // "wait:N" only pauses N ms; despite the log text, nothing is
                                 // sent.
                                 int milis = Int32.Parse(line.Substring(line.IndexOf(":") + 1));
+                                if (!wasError)
+                                    lineForGoBack = commands.GetCounter() - 1;
+                                wasError = false;
                                 Utils.Log.WriteLine($"Send connection problem, wait [{milis}]", Model.Status.Neitral, MessageType.Info);
                                 Thread.Sleep(milis);
                                 break;
@@ -1100,6 +1101,12 @@ namespace Emulator.Logic
                                 commands.CounterToLine(lineForGoBack);
                                 break;
                         }
+                    }
+                    catch (ThreadAbortException)
+                    {
+                        // A stop, pause or fault key aborted the thread; the line is not broken,
+                        // so the counter stays where it is.
+                        throw;
                     }
                     catch
                     {

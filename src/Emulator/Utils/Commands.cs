@@ -102,7 +102,8 @@ namespace Emulator.Utils {
         }
 
         /// <summary>
-        /// Moves forward through the lines until it passes a line starting with "stop". Each line
+        /// Moves forward from the last line returned until it reaches a line starting with "stop"
+        /// and leaves the counter there, so the next ReadLine returns the line after it. Each line
         /// must be at least four characters long, or Substring throws. Running past the end sets
         /// the counter back to -1.
         /// </summary>
@@ -113,12 +114,11 @@ namespace Emulator.Utils {
                     break;
                 }
                 string line = commands[command_cnt];
-                command_cnt ++;
                 string _command = line.Substring(0, 4);
                 if(_command == "stop"){
-                    command_cnt ++;
                     break;
                 }
+                command_cnt ++;
             }
         }
 
