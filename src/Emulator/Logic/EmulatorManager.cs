@@ -115,15 +115,15 @@ namespace Emulator.Logic
         bool isClose = false;
         // 116 F5, 117 F6, 118 F7, 119 F8
         int lslCounter = 0;
-        bool flag = false;
+        int flag = 0;
         int count = 0;
         [DllImport("user32.dll")]
         private static extern short GetAsyncKeyState(int keys);
 
         /// <summary>
         /// Edge-triggered key handler: the action runs once per press, not on every poll while the
-        /// key is held. A single flag is shared by all four keys, so holding one key makes the
-        /// others wait until it is released.
+        /// key is held. A single flag, holding the key that set it, is shared by all four keys, so
+        /// holding one key makes the others wait until it is released.
         /// </summary>
         private void ProcessKey(int key, Action action)
         {
@@ -131,13 +131,13 @@ namespace Emulator.Logic
             // any other lock on "da" in this process shares this lock.
             lock("da")
             {
-                if (Keyboard.IsKeyDown(key) && !flag)
+                if (Keyboard.IsKeyDown(key) && flag == 0)
                 {
-                    flag = true;
+                    flag = key;
                     action.Invoke();
-                } else if (!Keyboard.IsKeyDown(key) && flag)
+                } else if (!Keyboard.IsKeyDown(key) && flag == key)
                 {
-                    flag = false;
+                    flag = 0;
                 }
             }
         }
