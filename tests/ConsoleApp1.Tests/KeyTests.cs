@@ -11,8 +11,7 @@ namespace ConsoleApp1.Tests
         /// <summary>Starts the default script and waits for its first window.</summary>
         private static void StartWindows(EmulatorProcess emulator)
         {
-            emulator.Send(7);
-            Assert.Equal(5, (int)emulator.ReceiveJson()["Cmd"]);
+            ScriptTests.AskWindows(emulator);
             Assert.Equal(8, (int)emulator.ReceiveJson()["Cmd"]);
         }
 

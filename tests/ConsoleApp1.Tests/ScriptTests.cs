@@ -22,7 +22,7 @@ namespace ConsoleApp1.Tests
         }
 
         /// <summary>Sends Cmd 7 and checks the window count that answers it.</summary>
-        private static void AskWindows(EmulatorProcess emulator)
+        internal static void AskWindows(EmulatorProcess emulator)
         {
             emulator.Send(7);
             Assert.Equal("{\"Data\":8,\"Cmd\":5}", emulator.Receive());
