@@ -73,11 +73,16 @@ namespace ConsoleApp1.Tests
 
         public void Send(int cmd) => Send("{\"Cmd\":" + cmd + "}");
 
-        public void Send(string json)
+        /// <param name="pauseMilliseconds">When above 0, the second half of the body follows in a
+        /// later write after this pause, as a slow network delivers it; else all goes in one write.</param>
+        public void Send(string json, int pauseMilliseconds = 0)
         {
             byte[] body = Encoding.UTF8.GetBytes(json);
-            // Length and body go out in one write, so they reach the program together.
-            stream.Write(BitConverter.GetBytes((uint)body.Length).Concat(body).ToArray(), 0, body.Length + 4);
+            byte[] packet = BitConverter.GetBytes((uint)body.Length).Concat(body).ToArray();
+            int first = pauseMilliseconds > 0 ? 4 + body.Length / 2 : packet.Length;
+            stream.Write(packet, 0, first);
+            Thread.Sleep(pauseMilliseconds);
+            stream.Write(packet, first, packet.Length - first);
         }
 
         /// <summary>True when a packet (or the end of the connection) arrives within the time.</summary>

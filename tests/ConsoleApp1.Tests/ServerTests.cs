@@ -14,6 +14,8 @@ namespace ConsoleApp1.Tests
             {
                 emulator.Send(15);
                 Assert.Equal("{\"Data\":4,\"Cmd\":15}", emulator.Receive());
+                emulator.Send("{\"Cmd\":15}", 500);
+                Assert.Equal("{\"Data\":4,\"Cmd\":15}", emulator.Receive());
                 Assert.Contains("Waiting connection...", emulator.Output);
                 Assert.Contains("Windows = 8", emulator.Output);
 

@@ -332,9 +332,8 @@ namespace Emulator.Logic
                 var dataArr = new MemoryStream();
                 var chunk = new byte[4096];
                 long remaining = packetLength;
-                // Reads in chunks of at most 4096 bytes until the announced length is consumed.
-                // The loop also stops as soon as no more data is buffered, so a packet that
-                // arrives in pieces can be cut short and its JSON parsed incomplete.
+                // Reads in chunks of at most 4096 bytes until the announced length is consumed,
+                // waiting for the rest of a packet that arrives in pieces.
                 do
                 {
                     int read = dataSender._stream.Read(chunk, 0, (int)Math.Min(chunk.Length, remaining));
@@ -342,7 +341,7 @@ namespace Emulator.Logic
                         break;
                     dataArr.Write(chunk, 0, read);
                     remaining -= read;
-                } while (remaining > 0 && dataSender._stream.DataAvailable);
+                } while (remaining > 0);
                 var sb = new StringBuilder();
                 var numberOfBytes = 0;
                 numberOfBytes = (int)dataArr.Length;
@@ -352,7 +351,7 @@ namespace Emulator.Logic
 
                 string someStr = sb.ToString();
                 Utils.Log.WriteLine(someStr, Model.Status.Neitral, MessageType.Command);
-                // A partial or malformed body throws here; nothing in this loop catches it, so the
+                // A malformed body throws here; nothing in this loop catches it, so the
                 // exception ends the update thread.
                 var request = JsonConvert.DeserializeObject<BasePacket>(someStr);
                 var code = request.Cmd;
