@@ -104,6 +104,9 @@ namespace ConsoleApp1.Tests
         {
             using (var emulator = new EmulatorProcess())
             {
+                // A pause before it does not silence the baseline.
+                emulator.Send(99);
+                Assert.Equal("{\"Cmd\":4}", emulator.Receive());
                 var clock = Stopwatch.StartNew();
                 emulator.Send(10);
                 Assert.Equal("{\"Cmd\":4}", emulator.Receive());
@@ -116,6 +119,9 @@ namespace ConsoleApp1.Tests
         {
             using (var emulator = new EmulatorProcess())
             {
+                // A pause before it does not silence the baseline.
+                emulator.Send(99);
+                Assert.Equal("{\"Cmd\":4}", emulator.Receive());
                 var clock = Stopwatch.StartNew();
                 emulator.Send(11);
                 Assert.Equal("{\"Cmd\":4}", emulator.Receive());

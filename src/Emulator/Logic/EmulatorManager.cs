@@ -538,7 +538,7 @@ namespace Emulator.Logic
                     try
                     {
                         // Set before the aborts so that a baseline thread still finishing sees the
-                        // pause and skips its replies. The flag is never cleared in this class.
+                        // pause and skips its replies. A new baseline request clears it.
                         game_paused = true;
                         Utils.Log.WriteLine($"Game pause packet was got!", Model.Status.Neitral, MessageType.Info);
                         try
@@ -707,6 +707,7 @@ namespace Emulator.Logic
                     // The baseline duration is forced to 3 s whatever the client asked for. The
                     // logged 120000 is a fixed text, not the value used.
                     settings.BaselineActiveStateTime = 3000;
+                    game_paused = false;
                     Utils.Log.WriteLine($"Opened eye packet was got! Open eye time: {120000}", Model.Status.Neitral, MessageType.Info);
 
                     // Runs on its own thread so the update loop keeps serving requests and
@@ -717,6 +718,7 @@ namespace Emulator.Logic
                 else if (code == 11)
                 {
                     settings.BaselineSleepStateTime = 3000;
+                    game_paused = false;
                     Utils.Log.WriteLine($"Closed eye packet was got! Close eye time: {120000}", Model.Status.Neitral, MessageType.Info);
 
                     close = new Thread(CloseEye);
