@@ -726,6 +726,15 @@ namespace Emulator.Logic
                 }
                 else if (code == 7)
                 {
+                    // A script thread still running is stopped first, so only one reads the
+                    // script and the function keys reach the one that runs.
+                    try
+                    {
+                        if (isSend)
+                            send.Abort();
+                    }
+                    catch { }
+
                     // Replies with a window count of 8 before the script starts streaming.
                     DataPacket<int> mess5 = new DataPacket<int>()
                     {
@@ -739,8 +748,6 @@ namespace Emulator.Logic
                     // window.
                     Thread.Sleep(1000);
 
-                    // A new request replaces the send field without stopping a script thread
-                    // already running, and the function keys then reach only the newest one.
                     send = new Thread(SendCommand);
 
                     send.Start();
