@@ -47,9 +47,10 @@ namespace ConsoleApp1.Tests
         [Fact]
         public void BrokenLinesReplayTheLastGoodCommandOnceAndTheScriptGoesOn()
         {
-            using (var emulator = StartWithScript("wait:200", "problems:7", "bogus", "kick:1,2,0,0.5,0.6,0.7", "kick:x", "good"))
+            using (var emulator = StartWithScript("bogus", "wait:200", "problems:7", "bogus", "kick:1,2,0,0.5,0.6,0.7", "kick:x", "good"))
             {
                 AskWindows(emulator);
+                // The first bogus, with no good line before it, is skipped.
                 Assert.Equal("{\"Data\":7,\"Cmd\":255}", emulator.Receive());
                 // bogus: problems:7 again.
                 Assert.Equal("{\"Data\":7,\"Cmd\":255}", emulator.Receive());

@@ -889,7 +889,8 @@ namespace Emulator.Logic
                     cutLine = line;
                 // After a bad line, the script returns to the furthest failing line before reading
                 // on. The default case and the catch block then jump back to the last good line,
-                // so a broken line makes the script replay from the last good command.
+                // so a broken line makes the script replay from the last good command. Before any
+                // good line there is nothing to replay, and the script goes on after the broken one.
                 if (wasError)
                 {
                     commands.CounterToLine(errCounter);
@@ -1100,13 +1101,14 @@ namespace Emulator.Logic
                                 return;
                             default:
                                 Utils.Log.WriteLine($"Error command: [{line}]", Model.Status.Bad, MessageType.Error);
-                                wasError = true;
+                                wasError = lineForGoBack != -500;
                                 // Keeps the highest line counter that failed. Later recovery jumps
                                 // there, so the replay skips past the failing line and does not
                                 // loop on it.
                                 if (errCounter == -500 || commands.GetCounter() >= errCounter)
                                     errCounter = commands.GetCounter();
-                                commands.CounterToLine(lineForGoBack);
+                                if (wasError)
+                                    commands.CounterToLine(lineForGoBack);
                                 break;
                         }
                     }
@@ -1119,10 +1121,11 @@ namespace Emulator.Logic
                     catch
                     {
                         Utils.Log.WriteLine($"Error command: [{line}]", Model.Status.Bad, MessageType.Error);
-                        wasError = true;
+                        wasError = lineForGoBack != -500;
                         if (errCounter == -500 || commands.GetCounter() >= errCounter)
                             errCounter = commands.GetCounter();
-                    commands.CounterToLine(lineForGoBack);
+                        if (wasError)
+                            commands.CounterToLine(lineForGoBack);
                     }
                 
             }
