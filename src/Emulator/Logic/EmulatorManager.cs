@@ -115,15 +115,15 @@ namespace Emulator.Logic
         bool isClose = false;
         // 116 F5, 117 F6, 118 F7, 119 F8
         int lslCounter = 0;
-        int flag = 0;
+        int pressedKey = 0;
         int count = 0;
         [DllImport("user32.dll")]
         private static extern short GetAsyncKeyState(int keys);
 
         /// <summary>
         /// Edge-triggered key handler: the action runs once per press, not on every poll while the
-        /// key is held. A single flag, holding the key that set it, is shared by all four keys, so
-        /// holding one key makes the others wait until it is released.
+        /// key is held. A single pressedKey, holding the key that set it, is shared by all four
+        /// keys, so holding one key makes the others wait until it is released.
         /// </summary>
         private void ProcessKey(int key, Action action)
         {
@@ -131,13 +131,13 @@ namespace Emulator.Logic
             // any other lock on "da" in this process shares this lock.
             lock("da")
             {
-                if (Keyboard.IsKeyDown(key) && flag == 0)
+                if (Keyboard.IsKeyDown(key) && pressedKey == 0)
                 {
-                    flag = key;
+                    pressedKey = key;
                     action.Invoke();
-                } else if (!Keyboard.IsKeyDown(key) && flag == key)
+                } else if (!Keyboard.IsKeyDown(key) && pressedKey == key)
                 {
-                    flag = 0;
+                    pressedKey = 0;
                 }
             }
         }
@@ -329,7 +329,7 @@ namespace Emulator.Logic
                 // followed by that many bytes of UTF-8 JSON.
                 var reader = new BinaryReader(dataSender._stream);
                 var packetLength = reader.ReadUInt32();
-                var dataArr = new MemoryStream();
+                var body = new MemoryStream();
                 var chunk = new byte[4096];
                 long remaining = packetLength;
                 // Reads in chunks of at most 4096 bytes until the announced length is consumed,
@@ -339,21 +339,21 @@ namespace Emulator.Logic
                     int read = dataSender._stream.Read(chunk, 0, (int)Math.Min(chunk.Length, remaining));
                     if (read <= 0)
                         break;
-                    dataArr.Write(chunk, 0, read);
+                    body.Write(chunk, 0, read);
                     remaining -= read;
                 } while (remaining > 0);
                 var sb = new StringBuilder();
                 var numberOfBytes = 0;
-                numberOfBytes = (int)dataArr.Length;
+                numberOfBytes = (int)body.Length;
                 // GetBuffer returns the whole internal array, which can be larger than the data,
-                // so the decode is limited to dataArr.Length bytes.
-                sb.AppendFormat("{0}", Encoding.UTF8.GetString(dataArr.GetBuffer(), 0, numberOfBytes));
+                // so the decode is limited to body.Length bytes.
+                sb.AppendFormat("{0}", Encoding.UTF8.GetString(body.GetBuffer(), 0, numberOfBytes));
 
-                string someStr = sb.ToString();
-                Utils.Log.WriteLine(someStr, Model.Status.Neitral, MessageType.Command);
+                string requestJson = sb.ToString();
+                Utils.Log.WriteLine(requestJson, Model.Status.Neitral, MessageType.Command);
                 // A malformed body throws here; nothing in this loop catches it, so the
                 // exception ends the update thread.
-                var request = JsonConvert.DeserializeObject<BasePacket>(someStr);
+                var request = JsonConvert.DeserializeObject<BasePacket>(requestJson);
                 var code = request.Cmd;
                 Utils.Log.WriteLine($"[{code}]", Model.Status.Neitral, MessageType.Command);
                 // Start game: rewinds the command script, so the next window request plays it from
@@ -736,13 +736,13 @@ namespace Emulator.Logic
                     catch { }
 
                     // Replies with a window count of 8 before the script starts streaming.
-                    DataPacket<int> mess5 = new DataPacket<int>()
+                    DataPacket<int> windowCountReply = new DataPacket<int>()
                     {
                         Cmd = 5,
                         Data = 8
                     };
 
-                    SendNew(mess5);
+                    SendNew(windowCountReply);
                     Utils.Log.WriteLine("Ask windows packet was got!", Model.Status.Neitral, MessageType.Info);
                     // Waits 1 s so the count reply reaches the client before the first scripted
                     // window.
@@ -881,12 +881,12 @@ namespace Emulator.Logic
                 string line = commands.ReadLine();
                 // The command name is the text before the first ':'; a line without ':' is the
                 // whole name.
-                int kek = line.IndexOf(":");
-                string cutLine;
-                if (kek > -1)
-                    cutLine = line.Substring(0, kek);
+                int colonIndex = line.IndexOf(":");
+                string commandName;
+                if (colonIndex > -1)
+                    commandName = line.Substring(0, colonIndex);
                 else
-                    cutLine = line;
+                    commandName = line;
                 // After a bad line, the script returns to the furthest failing line before reading
                 // on. The default case and the catch block then jump back to the last good line,
                 // so a broken line makes the script replay from the last good command. Before any
@@ -898,7 +898,7 @@ namespace Emulator.Logic
                 
                     try
                     {
-                        switch (cutLine)
+                        switch (commandName)
                         {
                             case "kick":
                                 Thread.Sleep(settings.TimeBetweenShots);
@@ -946,16 +946,16 @@ namespace Emulator.Logic
                                 Thread.Sleep(settings.TimeBetweenShots);
 
                                 // "problems:N" sends fault code N the same way SendProblem does.
-                                int probl = Int32.Parse(line.Substring(line.IndexOf(":") + 1));
+                                int problemCode = Int32.Parse(line.Substring(line.IndexOf(":") + 1));
                                 if (!wasError)
                                     lineForGoBack = commands.GetCounter() - 1;
                                 wasError = false;
 
-                                Utils.Log.WriteLine($"Send connection problem with code [{probl}]", Model.Status.Neitral, MessageType.Info);
+                                Utils.Log.WriteLine($"Send connection problem with code [{problemCode}]", Model.Status.Neitral, MessageType.Info);
                                 DataPacket<int> err = new DataPacket<int>
                                 {
                                     Cmd = 255,
-                                    Data = probl
+                                    Data = problemCode
                                 };
 
                                 SendNew(err);
@@ -963,12 +963,12 @@ namespace Emulator.Logic
                             case "wait":
                                 // "wait:N" only pauses N ms; despite the log text, nothing is
                                 // sent.
-                                int milis = Int32.Parse(line.Substring(line.IndexOf(":") + 1));
+                                int milliseconds = Int32.Parse(line.Substring(line.IndexOf(":") + 1));
                                 if (!wasError)
                                     lineForGoBack = commands.GetCounter() - 1;
                                 wasError = false;
-                                Utils.Log.WriteLine($"Send connection problem, wait [{milis}]", Model.Status.Neitral, MessageType.Info);
-                                Thread.Sleep(milis);
+                                Utils.Log.WriteLine($"Send connection problem, wait [{milliseconds}]", Model.Status.Neitral, MessageType.Info);
+                                Thread.Sleep(milliseconds);
                                 break;
                             case "stop":
                                 if (!wasError)
