@@ -9,7 +9,6 @@ using System.Threading;
 using Emulator.Model;
 using Emulator.Utils;
 using LSL;
-using Microsoft.Win32.SafeHandles;
 using Newtonsoft.Json;
 using NeuroServer.Connector;
 using NeuroServer.Model;
@@ -342,14 +341,9 @@ namespace Emulator.Logic
                     body.Write(chunk, 0, read);
                     remaining -= read;
                 } while (remaining > 0);
-                var sb = new StringBuilder();
-                var numberOfBytes = 0;
-                numberOfBytes = (int)body.Length;
                 // GetBuffer returns the whole internal array, which can be larger than the data,
                 // so the decode is limited to body.Length bytes.
-                sb.AppendFormat("{0}", Encoding.UTF8.GetString(body.GetBuffer(), 0, numberOfBytes));
-
-                string requestJson = sb.ToString();
+                string requestJson = Encoding.UTF8.GetString(body.GetBuffer(), 0, (int)body.Length);
                 Utils.Log.WriteLine(requestJson, Model.Status.Neitral, MessageType.Command);
                 // A malformed body throws here; nothing in this loop catches it, so the
                 // exception ends the update thread.
@@ -448,9 +442,6 @@ namespace Emulator.Logic
                     rawData.Cols = 5;
                     // Rows is the number of samples sent: the 17000 + 13514 rows assembled below.
                     rawData.Rows = 17000 + 13514;
-                    // This pre-sized array is replaced further down by the assembled list.
-                    rawData.Data = new float[data["Pz"].Count * 5];
-
                     List<float> toDataList = new List<float>();
                     // Takes the first 17000 rows, then the first 13514 rows again, interleaved per
                     // sample. That gives (17000 + 13514) * 5 = 152570 floats. data.csv must hold
@@ -604,10 +595,9 @@ namespace Emulator.Logic
                     answ.Cmd = 2;
                     answ.Data = new EggFilesPacket<GameEegMetadata>();
                     // Fixed placeholder metadata; only the packet shape matters to the client.
-                    string key = "i am key";
                     GameEegMetadata meta = new GameEegMetadata()
                     {
-                        Key = key,
+                        Key = "i am key",
 
                         BaselineMetadataKey = "1",
 
@@ -862,7 +852,7 @@ namespace Emulator.Logic
         }
 
         /// <summary>
-        /// Plays cmds.csv line by line. Each line is a name, optionally followed by ":" and
+        /// Plays cmds.txt line by line. Each line is a name, optionally followed by ":" and
         /// arguments. The thread ends on stop, good, bad or sleep, and can also end through a
         /// thread abort.
         /// </summary>
@@ -1137,15 +1127,10 @@ namespace Emulator.Logic
         }
 
         /// <summary>
-        /// The MemoryStream and BinaryWriter copy is never used; the packet is serialized again and
-        /// handed to DataSender, which does the actual send.
+        /// Serializes the packet to JSON and hands it to DataSender, which does the actual send.
         /// </summary>
         private void SendNew<PacketType>(PacketType packet) where PacketType : BasePacket
         {
-            var formatter = new MemoryStream();
-            var writer = new BinaryWriter(formatter);
-            string resultJsonStr = JsonConvert.SerializeObject(packet);
-            writer.Write(Encoding.UTF8.GetBytes(resultJsonStr));
             dataSender.SendNew(JsonConvert.SerializeObject(packet));
         }
         #endregion
